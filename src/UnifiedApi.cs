@@ -54,6 +54,38 @@ internal static class UnifiedApi
     }
 
     /// <summary>
+    /// Asks the portal to mail a 6-digit code to the address. A 200 response carries the
+    /// "challengeId" that VerifyEmailCode needs; a bad address gives a 400 "invalid_email".
+    /// </summary>
+    public static ApiResp SendEmailCode(string email)
+    {
+        return Request("POST", OcBase + "/api/unified/v1/auth/email/send", null, new Dictionary<string, object> {
+            { "email", NormalizeEmailInput(email) }, { "hostHash", HostHash() } });
+    }
+
+    /// <summary>
+    /// Trades the challenge and the mailed code for a session. session stays null unless the
+    /// portal answered 200 with a token; otherwise the response carries the error code.
+    /// </summary>
+    public static ApiResp VerifyEmailCode(string challengeId, string code, out SessionData session)
+    {
+        ApiResp r = Request("POST", OcBase + "/api/unified/v1/auth/email/verify", null, new Dictionary<string, object> {
+            { "challengeId", challengeId ?? "" }, { "code", (code ?? "").Trim() }, { "hostHash", HostHash() } });
+        session = null;
+        string token = JsonUtil.Str(r.Dict, "sessionToken", "");
+        if (r.StatusCode != 200 || string.IsNullOrEmpty(token)) return r;
+        Dictionary<string, object> u = JsonUtil.AsDict(r.Dict.ContainsKey("user") ? r.Dict["user"] : null);
+        session = new SessionData {
+            SessionToken = token,
+            UserId = JsonUtil.Str(u, "userId", ""),
+            Email = JsonUtil.Str(u, "email", ""),
+            TgId = JsonUtil.Str(u, "tgId", ""),
+            TgUsername = JsonUtil.Str(u, "tgUsername", "")
+        };
+        return r;
+    }
+
+    /// <summary>
     /// timeoutMs bounds both the connection and each stream read or write.
     /// </summary>
     public static ApiResp Request(string method, string url, string bearerToken, object jsonBody, int timeoutMs = 15000)
