@@ -9,6 +9,7 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
+using static Core;
 
 /// <summary>
 /// The hub's window: the sign-in row, the terminals (a tick marks one as monitored), the products,
@@ -119,11 +120,6 @@ internal class MainForm : Form
         LoadProfile();
     }
 
-    private static string T(string zh, string en)
-    {
-        return Core.T(zh, en);
-    }
-
     private static Icon LoadIcon()
     {
         byte[] logo = Core.LogoBytes();
@@ -219,7 +215,7 @@ internal class MainForm : Form
     private void ShowDetails()
     {
         var sb = new StringBuilder();
-        if (lastResult.Length > 0) sb.AppendLine(lastResult).AppendLine();
+        if (lastResult.Length > 0) sb.AppendLine(lastResult);
         if (Core.HasDuplicateData(terminals)) sb.AppendLine(T("警告：有终端共用同一个数据目录", "Warning: two terminals share one data folder"));
         foreach (string note in Core.DiscoveryNotes) sb.AppendLine(T("提示：", "Note: ") + note);
         foreach (ListViewItem item in terminalList.SelectedItems)
@@ -250,7 +246,7 @@ internal class MainForm : Form
                 sb.AppendLine(string.Format(T("MT 席位 {0} {1} · {2} · 到期 {3} · {4}", "MT seat {0} {1} · {2} · expires {3} · {4}"), m.Login, m.DisplayName, m.Plan, m.Expiry, m.Status));
             foreach (WalletTxItem x in profile.Transactions) sb.AppendLine(x.CreatedAt + " · " + x.Type + " · $" + x.AmountUsd + " · " + x.Note);
         }
-        details.Text = sb.ToString();
+        details.Text = sb.ToString().TrimStart();
     }
 
     private static string YesNo(bool value)
