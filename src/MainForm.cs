@@ -246,7 +246,8 @@ internal class MainForm : Form
                 sb.AppendLine(string.Format(T("MT 席位 {0} {1} · {2} · 到期 {3} · {4}", "MT seat {0} {1} · {2} · expires {3} · {4}"), m.Login, m.DisplayName, m.Plan, m.Expiry, m.Status));
             foreach (WalletTxItem x in profile.Transactions) sb.AppendLine(x.CreatedAt + " · " + x.Type + " · $" + x.AmountUsd + " · " + x.Note);
         }
-        details.Text = sb.ToString().TrimStart();
+        string text = sb.ToString().TrimStart();
+        if (details.Text != text) details.Text = text;
     }
 
     private static string YesNo(bool value)
