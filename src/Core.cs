@@ -1092,7 +1092,7 @@ static class Core
                 }
                 catch { }
             }
-            bool changed = false;
+            bool changed = false, failed = false;
             foreach (string data in datas.Distinct(StringComparer.OrdinalIgnoreCase))
             {
                 foreach (string sub in new[] { "MQL5", "MQL4" })
@@ -1117,23 +1117,27 @@ static class Core
                     if (!File.Exists(stagedMark) && !File.Exists(marker)) continue;
                     string staged = File.Exists(localStaged) ? localStaged : (File.Exists(commonStaged) ? commonStaged : null);
                     if (staged == null) continue;
-                    byte[] bytes = File.ReadAllBytes(staged);
-                    if (bytes.Length < 65536) continue;
-                    string prog = Path.Combine(home, "Experts", "OrderCanvas" + ext);
-                    WriteVerified(prog, bytes);
-                    string marketCache = Path.Combine(home, sub == "MQL5" ? "Experts\\Market\\OrderCanvas Trade Panel.ex5" : "Experts\\Market\\OrderCanvas Trade Panel MT4.ex4");
-                    if (File.Exists(marketCache)) { try { WriteVerified(marketCache, bytes); } catch { } }
-                    string done = Path.Combine(home, "Files", "OrderCanvas", "update-applied.txt");
-                    Directory.CreateDirectory(Path.GetDirectoryName(done));
-                    File.WriteAllText(done, "ok\r\n", Encoding.ASCII);
-                    if (File.Exists(stagedMark))
+                    try
                     {
-                        try { File.Delete(stagedMark); } catch { }
+                        byte[] bytes = File.ReadAllBytes(staged);
+                        if (bytes.Length < 65536) continue;
+                        string prog = Path.Combine(home, "Experts", "OrderCanvas" + ext);
+                        WriteVerified(prog, bytes);
+                        string marketCache = Path.Combine(home, sub == "MQL5" ? "Experts\\Market\\OrderCanvas Trade Panel.ex5" : "Experts\\Market\\OrderCanvas Trade Panel MT4.ex4");
+                        if (File.Exists(marketCache)) { try { WriteVerified(marketCache, bytes); } catch { } }
+                        string done = Path.Combine(home, "Files", "OrderCanvas", "update-applied.txt");
+                        Directory.CreateDirectory(Path.GetDirectoryName(done));
+                        File.WriteAllText(done, "ok\r\n", Encoding.ASCII);
+                        if (File.Exists(stagedMark))
+                        {
+                            try { File.Delete(stagedMark); } catch { }
+                        }
+                        changed = true;
                     }
-                    changed = true;
+                    catch { failed = true; }
                 }
             }
-            if (changed)
+            if (changed && !failed)
             {
                 if (File.Exists(marker))
                 {
