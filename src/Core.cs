@@ -369,7 +369,7 @@ static class Core
         return "MQL5\\Experts\\OrderCanvas.ex5";
     }
 
-    private static bool FolderHasCurrentEx5(string dataDir)
+    private static bool FolderIsCurrent(string dataDir)
     {
         try
         {
@@ -423,12 +423,12 @@ static class Core
                 }
             }
         }
-        t.Current = t.Installed && FolderHasCurrentEx5(t.Data);
+        t.Current = t.Installed && FolderIsCurrent(t.Data);
         if (t.Current && t.Mirrors.Count > 0)
         {
             foreach (string m in t.Mirrors)
             {
-                if (HasMqlRoot(m) && !FolderHasCurrentEx5(m))
+                if (HasMqlRoot(m) && !FolderIsCurrent(m))
                 {
                     t.Current = false;
                     break;
