@@ -1067,11 +1067,11 @@ static class Core
             string appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
             string marker = Path.Combine(appData, "MetaQuotes", "Terminal", "Common", "Files", "OrderCanvas", "update-staged.txt");
             var terminals = Scan(null);
-            var datas = new List<string>();
+            var dataRoots = new List<string>();
             foreach (var t in terminals)
             {
-                datas.Add(t.Data);
-                foreach (string m in t.Mirrors) datas.Add(m);
+                dataRoots.Add(t.Data);
+                foreach (string m in t.Mirrors) dataRoots.Add(m);
             }
             if (File.Exists(marker))
             {
@@ -1081,14 +1081,14 @@ static class Core
                     {
                         string p = ln.Trim();
                         if (p.Length <= 3 || !Directory.Exists(p)) continue;
-                        if (datas.Any(r => Same(r, p))) continue;
-                        datas.Add(p);
+                        if (dataRoots.Any(r => Same(r, p))) continue;
+                        dataRoots.Add(p);
                     }
                 }
                 catch { }
             }
             bool changed = false, failed = false;
-            foreach (string data in datas.Distinct(StringComparer.OrdinalIgnoreCase))
+            foreach (string data in dataRoots.Distinct(StringComparer.OrdinalIgnoreCase))
             {
                 foreach (string sub in new[] { "MQL5", "MQL4" })
                 {
@@ -1116,8 +1116,8 @@ static class Core
                     {
                         byte[] bytes = File.ReadAllBytes(staged);
                         if (bytes.Length < 65536) continue;
-                        string prog = Path.Combine(home, "Experts", "OrderCanvas" + ext);
-                        WriteVerified(prog, bytes);
+                        string expert = Path.Combine(home, "Experts", "OrderCanvas" + ext);
+                        WriteVerified(expert, bytes);
                         string marketCache = Path.Combine(home, sub == "MQL5" ? "Experts\\Market\\OrderCanvas Trade Panel.ex5" : "Experts\\Market\\OrderCanvas Trade Panel MT4.ex4");
                         if (File.Exists(marketCache)) { try { WriteVerified(marketCache, bytes); } catch { } }
                         string done = Path.Combine(home, "Files", "OrderCanvas", "update-applied.txt");
